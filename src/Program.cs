@@ -21,15 +21,6 @@ using EvranixIotConsumerCommon.Converters.WebSensor2;
 using EvranixIotConsumerCommon.Converters.WifiSensor;
 using WebSensorParser.Verifiers;
 using WebSensorParserNetStd.Converters;
-using WebSensorParserNetStd.Verifiers;
-using WebSensorParserNetStd.Verifiers.MSx;
-using WebSensorParserNetStd.Verifiers.P85xx;
-using WebSensorParserNetStd.Verifiers.P8xxx;
-using WebSensorParserNetStd.Verifiers.Txxxx;
-using WebSensorParserNetStd.Verifiers.Txxxx.CO2;
-using WebSensorSensDev;
-using static DataProcCommon.Model.Common.DataSample;
-using static DataProcCommon.Model.Converters.ULogger.ULoggerDataSampleJson;
 using static Newtonsoft.Json.Linq.JObject;
 using static System.Net.Mime.MediaTypeNames;
 using static EvranixIotConsumerCommon.Model.Message.WifiSensorMessage;
@@ -114,6 +105,11 @@ namespace CdbIngestService
 					{
 						return sp.GetRequiredService<KestrelBadRequestDiagnostics>();
 					});
+				}
+
+				if (builder.Configuration.GetValue<bool>("Diagnostics:RunTestWorker"))
+				{
+					builder.Services.AddHostedService<TestWorker>();
 				}
 
 				// Add services to the container.

@@ -21,9 +21,9 @@ namespace CdbIngestService.Converters
             // Additional code pages
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-            // Code page 0 means the system default ANSI code page, which exists only after the
-            // code page provider is registered on the line before.
-            _encoding = CodePagesEncodingProvider.Instance.GetEncoding(0);
+            // Code page 0 means the system default ANSI code page; where there is none (off
+            // Windows) it gives a multi-byte default, which the check below replaces.
+            _encoding = Encoding.GetEncoding(0);
 
             // If encoding is not single byte, take other encoding
             if (!_encoding.IsSingleByte)

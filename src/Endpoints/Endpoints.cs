@@ -37,6 +37,7 @@ namespace CdbIngestService.Endpoints
                 
             // HTTP plain endpoints
             endpoints.MapGet("/diag", DiagHandler.HandleAsync);
+            endpoints.MapGet("/test", TestHandler.HandleAsync);
 
             // Returns the same builder so further mappings can be chained.
             return endpoints;

@@ -213,7 +213,7 @@ public class IngestHandler
                 return (true, CertsContainer.SslDevSerie.ULogger);
             }
             JObject? job;
-            int likeType = LikeWifiSensJsonDecoderHelper.ParseType(jsonStr, out job);
+            int likeType = (int)LikeWifiSensJsonDecoderHelper.ParseType(jsonStr, out job);
             switch (likeType)
             {
                 case 2:

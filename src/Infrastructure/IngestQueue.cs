@@ -42,7 +42,7 @@ public sealed class IngestQueue
         ///  0. retry → 0 seconds from not
         ///  1. retry → +5 sec
         ///  2. retry → +10 sec
-        ///  3. retry → +30 minutes
+        ///  3. retry → +30 seconds
         ///  4. retry → +1 minutes
         ///  5. retry → +2 minutes
         ///  6. … etc …
@@ -50,7 +50,7 @@ public sealed class IngestQueue
         public void IncRetryCount()
         {
             // The first call sets RetryCount to 1, so the 0 case never applies; the delays are 5
-            // s, 10 s, 30 min, then RetryCount-3 minutes (the 4th retry waits 1 min, the 5th 2
+            // s, 10 s, 30 s, then RetryCount-3 minutes (the 4th retry waits 1 min, the 5th 2
             // min).
             RetryCount++;
 
@@ -61,7 +61,7 @@ public sealed class IngestQueue
                 0 => TimeSpan.FromSeconds(0),
                 1 => TimeSpan.FromSeconds(5),
                 2 => TimeSpan.FromSeconds(10),
-                3 => TimeSpan.FromMinutes(30),
+                3 => TimeSpan.FromSeconds(30),
                 _ => TimeSpan.FromMinutes(RetryCount - 3)
             };
 

@@ -3,7 +3,6 @@ using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using WebSensorParser.Logging;
 using WebSensorParser.Verifiers;
 
 namespace CdbIngestService.Services;
@@ -24,41 +23,41 @@ public partial class StoreService
         ArgumentException.ThrowIfNullOrWhiteSpace(srcName);
         var parameters = new DynamicParameters();
 
-        _ = parameters.Add(name: "key_src_type", value: _sourceTypeDbValue, dbType: DbType.Int32);
-        _ = parameters.Add(name: "src_name", value: srcName, dbType: DbType.AnsiString, size: 255);
-        _ = parameters.Add(name: "sample_date", value: sampleDate, dbType: DbType.DateTime);
-        _ = parameters.Add(name: "serial_number", value: verifier.PassKey, dbType: DbType.Int32);
-        _ = parameters.Add(name: "sens_code", value: verifier.Device, dbType: DbType.Int32);
-        _ = parameters.Add(name: "has_t", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.T), dbType: DbType.Boolean);
-        _ = parameters.Add(name: "has_rh", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.HUM), dbType: DbType.Boolean);
-        _ = parameters.Add(name: "has_cv", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.COMP), dbType: DbType.Boolean);
+        parameters.Add(name: "key_src_type", value: _sourceTypeDbValue, dbType: DbType.Int32);
+        parameters.Add(name: "src_name", value: srcName, dbType: DbType.AnsiString, size: 255);
+        parameters.Add(name: "sample_date", value: sampleDate, dbType: DbType.DateTime);
+        parameters.Add(name: "serial_number", value: verifier.PassKey, dbType: DbType.Int32);
+        parameters.Add(name: "sens_code", value: verifier.Device, dbType: DbType.Int32);
+        parameters.Add(name: "has_t", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.T), dbType: DbType.Boolean);
+        parameters.Add(name: "has_rh", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.HUM), dbType: DbType.Boolean);
+        parameters.Add(name: "has_cv", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.COMP), dbType: DbType.Boolean);
         // This sample type carries no pressure or binary inputs, so these flags are fixed at false
         // and the matching values below are placeholders.
-        _ = parameters.Add(name: "has_p", value: false, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "has_bin_inputs", value: false, dbType: DbType.Boolean);
+        parameters.Add(name: "has_p", value: false, dbType: DbType.Boolean);
+        parameters.Add(name: "has_bin_inputs", value: false, dbType: DbType.Boolean);
         // Alarms are always reported as present, so both alarm bytes below are always sent.
-        _ = parameters.Add(name: "has_alarms", value: true, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "temp_unit_code", value: verifier.TempU, dbType: DbType.AnsiString, size: 50);
-        _ = parameters.Add(name: "comp_quant_code", value: verifier.CompTypeCDB, dbType: DbType.AnsiString, size: 50);
+        parameters.Add(name: "has_alarms", value: true, dbType: DbType.Boolean);
+        parameters.Add(name: "temp_unit_code", value: verifier.TempU, dbType: DbType.AnsiString, size: 50);
+        parameters.Add(name: "comp_quant_code", value: verifier.CompTypeCDB, dbType: DbType.AnsiString, size: 50);
         // "-" marks the pressure unit as not applicable, since has_p is always false.
-        _ = parameters.Add(name: "press_unit_code", value: "-", dbType: DbType.AnsiString, size: 50);
-        _ = parameters.Add(name: "value_t", value: verifier.Temp, dbType: DbType.Double);
-        _ = parameters.Add(name: "value_rh", value: verifier.RelHum, dbType: DbType.Double);
-        _ = parameters.Add(name: "value_cv", value: verifier.CompQuant, dbType: DbType.Double);
-        _ = parameters.Add(name: "value_p", value: 0.0, dbType: DbType.Double);
-        _ = parameters.Add(name: "value_co2", value: verifier.CO2, dbType: DbType.Int32);
-        _ = parameters.Add(name: "rel_1", value: verifier.Re1, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "rel_2", value: verifier.Re2, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "bin_in_or_lev_1", value: verifier.Lev1, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "bin_in_or_lev_2", value: verifier.Lev2, dbType: DbType.Boolean);
-        _ = parameters.Add(name: "bin_in_or_lev_3", value: verifier.Lev3, dbType: DbType.Boolean);
+        parameters.Add(name: "press_unit_code", value: "-", dbType: DbType.AnsiString, size: 50);
+        parameters.Add(name: "value_t", value: verifier.Temp, dbType: DbType.Double);
+        parameters.Add(name: "value_rh", value: verifier.RelHum, dbType: DbType.Double);
+        parameters.Add(name: "value_cv", value: verifier.CompQuant, dbType: DbType.Double);
+        parameters.Add(name: "value_p", value: 0.0, dbType: DbType.Double);
+        parameters.Add(name: "value_co2", value: verifier.CO2, dbType: DbType.Int32);
+        parameters.Add(name: "rel_1", value: verifier.Re1, dbType: DbType.Boolean);
+        parameters.Add(name: "rel_2", value: verifier.Re2, dbType: DbType.Boolean);
+        parameters.Add(name: "bin_in_or_lev_1", value: verifier.Lev1, dbType: DbType.Boolean);
+        parameters.Add(name: "bin_in_or_lev_2", value: verifier.Lev2, dbType: DbType.Boolean);
+        parameters.Add(name: "bin_in_or_lev_3", value: verifier.Lev3, dbType: DbType.Boolean);
         // Each alarm field is one byte sent as a one-element binary array, which is why the size
         // is 1.
-        _ = parameters.Add(name: "alarms_lo", value: new[] { verifier.AlarmsLo }, dbType: DbType.Binary, size: 1);
-        _ = parameters.Add(name: "alarms_hi", value: new[] { verifier.AlarmsHi }, dbType: DbType.Binary, size: 1);
+        parameters.Add(name: "alarms_lo", value: new[] { verifier.AlarmsLo }, dbType: DbType.Binary, size: 1);
+        parameters.Add(name: "alarms_hi", value: new[] { verifier.AlarmsHi }, dbType: DbType.Binary, size: 1);
         // Timer is stored as the sample interval.
-        _ = parameters.Add(name: "interval", value: verifier.Timer, dbType: DbType.Int32);
-        _ = parameters.Add(name: "last_sample_from_ip", value: lastSampleFromIp, dbType: DbType.AnsiString, size: 50);
+        parameters.Add(name: "interval", value: verifier.Timer, dbType: DbType.Int32);
+        parameters.Add(name: "last_sample_from_ip", value: lastSampleFromIp, dbType: DbType.AnsiString, size: 50);
 
         return parameters;
     }

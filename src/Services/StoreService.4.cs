@@ -107,7 +107,7 @@ namespace CdbIngestService.Services
 
 			// The log context carries only identifying fields, not channel values, so a failed
 			// insert can be traced to a device and sample time.
-			return ExecuteInsertStoredProcedureAsync(operationName: nameof(InsertP85xxCompleteSampleAsync), storedProcedureName: "dldb_writer.procInsertP85xxCompleteSample", parameters: parameters, logContext: new
+			return ExecuteInsertStoredProcedureAsync(operationName: nameof(InsertP85xxCompleteSampleAsync), procedureName: "dldb_writer.procInsertP85xxCompleteSample", parameters: parameters, logData: new
 			{
 				SerialNumber = verifier.PassKey,
 				Device = verifier.Device,

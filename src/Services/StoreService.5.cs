@@ -36,9 +36,9 @@ namespace CdbIngestService.Services
 
             return ExecuteInsertStoredProcedureAsync(
                 operationName: "InsertP8xxxTRhCompleteSampleAsync",
-                storedProcName: "dldb_writer.procInsertP85xxCompleteSample",
+                procedureName: "dldb_writer.procInsertP85xxCompleteSample",
                 parameters: parameters,
-                logContext: (verifier.PassKey, verifier.Device, sampleDate, srcName, lastSampleFromIp),
+                logData: (verifier.PassKey, verifier.Device, sampleDate, srcName, lastSampleFromIp),
                 cancellationToken: cancellationToken);
         }
 
@@ -178,7 +178,7 @@ namespace CdbIngestService.Services
             // the full sequence from channel 1.
             await ExecuteWithRetryAsync(
                 operationName: "InsertMsxSampleAsync",
-                logContext: (verifier.PassKey, verifier.Device, verifier.Time, sampleDate, srcName, lastSampleFromIp),
+                logData: (verifier.PassKey, verifier.Device, verifier.Time, sampleDate, srcName, lastSampleFromIp),
                 operation: async (connection, ct) =>
                 {
                     // Only the first written channel carries new_sample = true, so the procedure

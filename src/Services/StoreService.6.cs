@@ -29,8 +29,8 @@ public partial class StoreService
         parameters.Add("name", verifier.Name, DbType.AnsiString, size: 16);
         parameters.Add("code", verifier.Device, DbType.Int32);
         parameters.Add("alarm_out", verifier.Out, DbType.Boolean);
-        parameters.Add("alarms_1", GetMsAlarmsBytes(verifier.Alarms2), DbType.Binary, size: 2);
-        parameters.Add("alarms_2", GetMsAlarmsBytes(verifier.Alarms1), DbType.Binary, size: 2);
+        parameters.Add("alarms_1", GetMsAlarmsBytes(verifier.Alarms1), DbType.Binary, size: 2);
+        parameters.Add("alarms_2", GetMsAlarmsBytes(verifier.Alarms2), DbType.Binary, size: 2);
         parameters.Add("interval", verifier.Timer, DbType.Int32);
         parameters.Add("last_sample_from_ip", lastSampleFromIp, DbType.AnsiString, size: 50);
         return parameters;

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Linq;
 using Dapper;
-using EasyAdo.v2;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
 using EvranixIotConsumerCommon.Model.Message;
@@ -177,10 +176,8 @@ public partial class StoreService
         result = SetBit(result, 5, GetULoggerAStateFlag(aState, (byte)uLoggerStates.IDI6));
         // CDB bit 6 carries PowerMode, the same flag GetULoggerInterval reads at source bit 6.
         result = SetBit(result, 6, GetULoggerAStateFlag(aState, (byte)uLoggerStates.PowerMode));
-        // CDB bit 7 takes IDI8 and bit 8 takes IDI7, so the two inputs are crossed relative to the
-        // bit order.
-        result = SetBit(result, 7, GetULoggerAStateFlag(aState, (byte)uLoggerStates.IDI8));
-        result = SetBit(result, 8, GetULoggerAStateFlag(aState, (byte)uLoggerStates.IDI7));
+        result = SetBit(result, 7, GetULoggerAStateFlag(aState, (byte)uLoggerStates.IDI7));
+        result = SetBit(result, 8, GetULoggerAStateFlag(aState, (byte)uLoggerStates.IDI8));
         result = SetBit(result, 9, GetULoggerAStateFlag(aState, (byte)uLoggerStates.FaultyGPRS));
         result = SetBit(result, 10, GetULoggerAStateFlag(aState, (byte)uLoggerStates.NotCompDataLogReq));
         result = SetBit(result, 11, GetULoggerAStateFlag(aState, (byte)uLoggerStates.DID1));
@@ -189,7 +186,7 @@ public partial class StoreService
         var ret2 = (byte)(result >> 8);
 
         // The two bytes of result are swapped, so CDB bit 0 (IDI1) ends up in bit 8 and bit 8
-        // (IDI7) in bit 0. GetULoggerWordBytes then writes the high byte first, so the stored
+        // (IDI8) in bit 0. GetULoggerWordBytes then writes the high byte first, so the stored
         // first byte holds CDB bits 0..7. Example: only IDI1 set gives result 0x0001, returned as
         // 0x0100, stored as [0x01, 0x00].
         return (ushort)((ret1 << 8) + ret2);
@@ -260,7 +257,6 @@ public partial class StoreService
                     onlineWifiSensParameters,
                     ct);
             },
-            cancellationToken,
-            uploadCache: false);
+            cancellationToken);
     }
 }

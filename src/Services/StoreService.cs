@@ -44,8 +44,8 @@ public partial class StoreService
         // and can leave duplicate test log rows.
         return ExecuteWithRetryAsync(
             operationName: nameof(InsertAsync),
-            state: new { inputTest },
-            action: async (connection, ct) =>
+            logData: new { inputTest },
+            operation: async (connection, ct) =>
             {
                 const string sql = @"INSERT INTO dbo.testLog ([Description])
 VALUES (@description)";

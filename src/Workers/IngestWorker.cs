@@ -1,7 +1,6 @@
 using CdbIngestService.Configuration;
 using CdbIngestService.Infrastructure;
 using CdbIngestService.Logging;
-using CdbIngestService.Persistence.Store;
 using CdbIngestService.Services;
 using Microsoft.Extensions.Options;
 using System.Runtime.CompilerServices;
@@ -18,12 +17,6 @@ using EvranixIotConsumerCommon.Converters.WifiSensor;
 using EvranixIotConsumerCommon.Converters.WebSensor2;
 using static EvranixIotConsumerCommon.Model.Message.WifiSensorMessage;
 using WebSensorParserNetStd.Converters;
-using WebSensorParserNetStd.Verifiers.Txxxx.CO2;
-using WebSensorParserNetStd.Verifiers.Txxxx;
-using WebSensorParserNetStd.Verifiers.P85xx;
-using WebSensorParserNetStd.Verifiers.P8xxx;
-using WebSensorParserNetStd.Verifiers.MSx;
-using WebSensorParserNetStd.Verifiers;
 using CdbIngestService.Converters;
 using CdbIngestService.Logging.ServiceLogger;
 using CdbIngestService.Database;
@@ -114,7 +107,7 @@ namespace CdbIngestService.Workers
 				// is deduplicated over the configured minutes so that a failing database does not
 				// flood the log.
 				_deduplicatedLogger.LogErrorDeduplicated($"Processing sample failed:" + '\r' + '\n' + "payload:" + '\r' + '\n' + LogHelper.GetPayloadStrForLog(item?.Payload),
-					TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, dedupDepth: 2);
+					TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, discriminator: 2);
 			}
 		}
 
@@ -220,7 +213,7 @@ namespace CdbIngestService.Workers
 						// Unparseable payloads are written to the database event log at most once
 						// per deduplication window. A failure here is rethrown through the outer
 						// catch.
-						if (_deduplicatedLogger.ShouldLog(TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, dedupDepth: 1))
+						if (_deduplicatedLogger.ShouldLog(TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, discriminator: 1))
 						{
 							await _storeService.InsertDbLogAsync($"Processing sample failed:" + '\r' + '\n' + "payload:" + '\r' + '\n' + LogHelper.GetPayloadStrForLog(item?.Payload) +
 								'\r' + '\n' + "Exception:" + '\r' + '\n' + ex, DbEventLogLevel.Error,
@@ -253,7 +246,7 @@ namespace CdbIngestService.Workers
 							bool succLoggedIntoDbEventLog = false;
 							try
 							{
-								if (_deduplicatedLogger.ShouldLog(TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, dedupDepth: 1))
+								if (_deduplicatedLogger.ShouldLog(TimeSpan.FromMinutes(_options.SuppressDuplicateErrorsForMinutes), ex, discriminator: 1))
 								{
 									await _storeService.InsertDbLogAsync($"Processing sample failed:" + '\r' + '\n' + "payload:" + '\r' + '\n' + LogHelper.GetPayloadStrForLog(item?.Payload) +
 										'\r' + '\n' + "Exception:" + '\r' + '\n' + ex, DbEventLogLevel.Error,

@@ -43,7 +43,7 @@ namespace CdbIngestService.Logging.ServiceLogger
 
             // Binds ServiceLoggerOptions from the "Logging:ServiceLogger" section, which is the
             // provider alias, and raises change notifications when that section reloads.
-            builder.Services.RegisterProviderOptions<ServiceLoggerOptions, ServiceLoggerProvider>();
+            LoggerProviderOptions.RegisterProviderOptions<ServiceLoggerOptions, ServiceLoggerProvider>(builder.Services);
 
             // register logger provider after sinks and binding config
             builder.Services.TryAddEnumerable(
@@ -84,7 +84,7 @@ namespace CdbIngestService.Logging.ServiceLogger
             builder.Services.AddSingleton<IFormatter, SimpleTextFormatter>();
             builder.Services.AddSingleton<IFormatter, EventLogFormatter>();
 
-            builder.Services.RegisterProviderOptions<ServiceLoggerOptions, ServiceLoggerProvider>();
+            LoggerProviderOptions.RegisterProviderOptions<ServiceLoggerOptions, ServiceLoggerProvider>(builder.Services);
 
             builder.Services.TryAddEnumerable(
                 ServiceDescriptor.Singleton<ILoggerProvider, ServiceLoggerProvider>());

@@ -1,4 +1,4 @@
-using CdbIngestService.Endpoints.Endpoints;
+using static CdbIngestService.Endpoints.Endpoints;
 using CdbIngestService.Hosting;
 using CdbIngestService.Security.Certs;
 using Microsoft.Extensions.Options;

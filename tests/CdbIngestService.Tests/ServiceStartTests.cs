@@ -1,0 +1,67 @@
+using System.Net;
+using System.Text.Json;
+using CdbIngestService.Infrastructure;
+
+namespace CdbIngestService.Tests;
+
+/// <summary>
+/// The service started from appsettings.json and the registry stand-in, with no database up.
+/// </summary>
+public sealed class ServiceStartTests : IClassFixture<ServiceStartTests.NoDatabaseService>
+{
+    public sealed class NoDatabaseService : IDisposable
+    {
+        public ServiceProcess Service { get; } = new();
+
+        public void Dispose() => Service.Dispose();
+    }
+
+    private readonly ServiceProcess _service;
+
+    public ServiceStartTests(NoDatabaseService fixture) => _service = fixture.Service;
+
+    [Fact]
+    public async Task Test_AnswersTheOptionsBoundFromTheRegistry()
+    {
+        Assert.True(await ServiceProcess.WaitUntilAsync(() => _service.Output.Contains("Service started...")));
+        using var json = JsonDocument.Parse(await _service.Http.GetStringAsync("/test"));
+
+        var http = json.RootElement.GetProperty("httpServerOptions");
+        Assert.Equal(_service.Port, http.GetProperty("port").GetInt32());
+        Assert.Equal(JsonValueKind.Null, http.GetProperty("portSsl").ValueKind);
+        // The password is stored XOR-encoded and reaches the connection string decoded.
+        string conStr = json.RootElement.GetProperty("storeServiceOptions").GetProperty("dbConStr").GetString()!;
+        Assert.Contains($"Database={ServiceProcess.DbName};User Id={ServiceProcess.DbUser};Password={ServiceProcess.DbPassword};", conStr);
+    }
+
+    [Fact]
+    public async Task Diag_ReportsTheDatabaseUnreachable()
+    {
+        var response = await _service.Http.GetAsync("/diag");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("text/html", response.Content.Headers.ContentType!.MediaType);
+        string page = await response.Content.ReadAsStringAsync();
+        Assert.Contains("<li class=\"failed\">Failed: Server unreachable.</li>", page);
+        Assert.Contains("<dt>Database version:</dt>\n<dd>?</dd>", page.Replace("\r", ""));
+    }
+}
+
+public sealed class IngestQueueTests
+{
+    [Fact]
+    public void RetrySchedule_RisesStepByStep()
+    {
+        var item = new IngestQueue.Item([1], "127.0.0.1", 80, "127.0.0.1", DateTime.UtcNow);
+        var expected = new[] { 5, 10, 30, 60, 120, 180 };
+
+        foreach (int seconds in expected)
+        {
+            var before = DateTimeOffset.UtcNow;
+            item.IncRetryCount();
+            var delay = item.NextAttemptUtc - before;
+            Assert.InRange(delay.TotalSeconds, seconds - 0.5, seconds + 0.5);
+        }
+        Assert.Equal(expected.Length, item.RetryCount);
+    }
+}
