@@ -45,6 +45,32 @@ public sealed class ServiceStartTests : IClassFixture<ServiceStartTests.NoDataba
         Assert.Contains("<li class=\"failed\">Failed: Server unreachable.</li>", page);
         Assert.Contains("<dt>Database version:</dt>\n<dd>?</dd>", page.Replace("\r", ""));
     }
+
+    [Fact]
+    public async Task Ingest_RefusesRequestsThatFailTheChecks()
+    {
+        var chunked = new HttpRequestMessage(HttpMethod.Post, "/ingest") { Content = new StringContent("{}") };
+        chunked.Headers.TransferEncodingChunked = true;
+        Assert.Equal(HttpStatusCode.LengthRequired, (await _service.Http.SendAsync(chunked)).StatusCode);
+
+        var tooLarge = await _service.Http.PostAsync("/ingest", new StringContent(new string(' ', 64 * 1024 + 1)));
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
+
+        // HttpsRequiredWS2 is on by default: a newer web sensor may not upload over plain HTTP.
+        var ws2 = await _service.Http.PostAsync("/ingest", new StringContent(Payloads.WifiLike(5, "1", "")));
+        Assert.Equal(HttpStatusCode.Unauthorized, ws2.StatusCode);
+
+        // Neither SOAP nor JSON: 400, logged once within the deduplication window.
+        for (int i = 0; i < 2; i++)
+        {
+            var unknown = await _service.Http.PostAsync("/soap", new StringContent("<unknown>payload</unknown>"));
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        }
+        Assert.True(await ServiceProcess.WaitUntilAsync(() => _service.Output.Contains("Failed to decode dev serie from payload")));
+        await Task.Delay(500);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(_service.Output, "<unknown>payload</unknown>"));
+        Assert.Contains("<dt>Received requests:</dt>\n<dd>0</dd>", (await _service.Http.GetStringAsync("/diag")).Replace("\r", ""));
+    }
 }
 
 public sealed class IngestQueueTests
