@@ -87,7 +87,8 @@ public sealed class ServiceProcess : IDisposable
         _process.BeginErrorReadLine();
 
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}"), Timeout = TimeSpan.FromSeconds(30) };
-        if (!WaitUntilAsync(IsListening, 60).Result)
+        var ports = httpKey.TryGetValue("PortSsl", out var portSsl) ? new[] { Port, (int)portSsl } : [Port];
+        if (!WaitUntilAsync(() => ports.All(IsListening), 60).Result)
         {
             Dispose();
             throw new InvalidOperationException("The service did not start:\n" + Output);
@@ -107,9 +108,9 @@ public sealed class ServiceProcess : IDisposable
     }
 
     /// <summary>
-    /// The service is up once its HTTP port takes connections; a process that ended never is.
+    /// The service is up once its ports take connections; a process that ended never is.
     /// </summary>
-    private bool IsListening()
+    private bool IsListening(int port)
     {
         if (_process.HasExited)
         {
@@ -117,7 +118,7 @@ public sealed class ServiceProcess : IDisposable
         }
         try
         {
-            using var client = new TcpClient("127.0.0.1", Port);
+            using var client = new TcpClient("127.0.0.1", port);
             return true;
         }
         catch (SocketException)

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using SqlServerStandIn;
 
 namespace CdbIngestService.Tests;
 
@@ -13,35 +12,19 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
 {
     public sealed class DatabaseService : IDisposable
     {
-        public string DataDir { get; } = Directory.CreateTempSubdirectory("cdbingest-data-").FullName;
-        public TdsServer Sql { get; }
+        public TestDatabase Database { get; } = new();
         public ServiceProcess Service { get; }
 
-        public DatabaseService()
+        public DatabaseService() => Service = new ServiceProcess(Database.Port, new() { ["HttpsRequiredWS2"] = "0" }, new()
         {
-            Sql = new TdsServer(new SqlServerSettings
-            {
-                Port = 0,
-                Login = ServiceProcess.DbUser,
-                Password = ServiceProcess.DbPassword,
-                Database = ServiceProcess.DbName,
-                Roles = ["dldb_reader", "dldb_writer"],
-                DbVersionMajor = 22,
-                DbVersionMinor = 1,
-                DataFolder = DataDir
-            });
-            Sql.Start();
-            Service = new ServiceProcess(Sql.Port, new() { ["HttpsRequiredWS2"] = "0" }, new()
-            {
-                ["IngestService:RetryCountLimit"] = "1",
-                ["IngestService:SuppressDuplicateErrorsForMinutes"] = "0"
-            });
-        }
+            ["IngestService:RetryCountLimit"] = "1",
+            ["IngestService:SuppressDuplicateErrorsForMinutes"] = "0"
+        });
 
         public void Dispose()
         {
             Service.Dispose();
-            Sql.Dispose();
+            Database.Dispose();
         }
     }
 
@@ -58,22 +41,13 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
         return answer;
     }
 
-    /// <summary>The row the procedure stored for this serial number, once it is there.</summary>
-    private async Task<JsonElement> RowAsync(string procedure, int serial)
-    {
-        JsonElement? row = null;
-        Assert.True(await ServiceProcess.WaitUntilAsync(() => (row = Rows(procedure).Cast<JsonElement?>()
-            .FirstOrDefault(r => r!.Value.GetProperty("serial_number").GetInt32() == serial)) != null), $"No {procedure} row for {serial}.");
-        return row!.Value;
-    }
+    private Task<JsonElement> RowAsync(string procedure, int serial) => _db.Database.RowAsync(procedure, serial);
 
-    private List<JsonElement> Rows(string procedure) =>
-        ServiceProcess.ReadShared(Path.Combine(_db.DataDir, $"dldb_writer.{procedure}.jsonl")).Split('\n', StringSplitOptions.RemoveEmptyEntries)
-            .Select(l => JsonDocument.Parse(l).RootElement).ToList();
+    private List<JsonElement> Rows(string procedure) => _db.Database.Rows("dldb_writer." + procedure);
 
     private static string Local(DateTime utc) => utc.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff");
 
-    private static void AssertRow(JsonElement row, params (string name, object? value)[] expected)
+    public static void AssertRow(JsonElement row, params (string name, object? value)[] expected)
     {
         foreach (var (name, value) in expected)
         {
@@ -222,7 +196,7 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
         await PostAsync("/ingest", Payloads.WifiLike(5, "8001",
             """{"Nr":9,"En":1,"Quant":"T","Val":"41B00000","Unit":"C","Dec":1,"Alarm":[0,0]}"""), "");
 
-        string eventFile = Path.Combine(_db.DataDir, "dldb_restricted_writer.procInsertEvent.jsonl");
+        string eventFile = Path.Combine(_db.Database.DataDir, "dldb_restricted_writer.procInsertEvent.jsonl");
         Assert.True(await ServiceProcess.WaitUntilAsync(() => ServiceProcess.ReadShared(eventFile).Contains("must be in range 1..8"), 30));
         var events = ServiceProcess.ReadShared(eventFile).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement).ToList();
         Assert.Equal(2, events.Count);
@@ -251,7 +225,7 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
     [Fact]
     public async Task Diag_WithAWrongPassword_ShowsBadUsernameOrPassword()
     {
-        using var service = new ServiceProcess(_db.Sql.Port, dbPassword: "not the password");
+        using var service = new ServiceProcess(_db.Database.Port, dbPassword: "not the password");
 
         string diag = await service.Http.GetStringAsync("/diag");
 
