@@ -61,15 +61,28 @@ namespace DataProcCommon.Converters.Common
         }
 
         /// <summary>
-        /// The fields that WiFi sensors and newer web sensors share; channels with En = 0 are left out.
+        /// The fields that WiFi sensors and newer web sensors share; each enabled channel (En not 0)
+        /// is made by the family's own reader from the channel and its value.
         /// </summary>
-        public static IEnumerable<JToken> ReadCommon(JObject job, Action<string, int, int, int, int, DateTime> set)
+        public static TMessage ReadWifiLike<TMessage, TChannel>(JObject? job, Func<JToken, (double value, bool isCorrect, int error), TChannel> readChannel)
+            where TMessage : WifiLikeMessage<TChannel>, new()
         {
+            ArgumentNullException.ThrowIfNull(job);
             var time = job["Time"]?["Sample"]?.Value<string>();
-            set(Required<string>(job, "Sn"), Required<int>(job, "Kind"), job["Interval"]?.Value<int>() ?? 0,
-                job["AState"]?["Reg"]?.Value<int>() ?? 0, job["AState"]?["Mask"]?.Value<int>() ?? 0,
-                time == null ? default : DateTimeOffset.Parse(time, CultureInfo.InvariantCulture).UtcDateTime);
-            return (job["Channels"] ?? new JArray()).Where(ch => ch["En"] == null || ch["En"]!.Value<int>() != 0);
+            var msg = new TMessage
+            {
+                Sn = Required<string>(job, "Sn"),
+                Kind = Required<int>(job, "Kind"),
+                Interval = job["Interval"]?.Value<int>() ?? 0,
+                AStateReg = job["AState"]?["Reg"]?.Value<int>() ?? 0,
+                AStateMask = job["AState"]?["Mask"]?.Value<int>() ?? 0,
+                TimeDeviceSample = time == null ? default : DateTimeOffset.Parse(time, CultureInfo.InvariantCulture).UtcDateTime
+            };
+            foreach (var ch in (job["Channels"] ?? new JArray()).Where(ch => ch["En"] == null || ch["En"]!.Value<int>() != 0))
+            {
+                msg.Channels.Add(readChannel(ch, ParseHexValue(Required<string>(ch, "Val"))));
+            }
+            return msg;
         }
     }
 }
@@ -146,29 +159,22 @@ namespace EvranixIotConsumerCommon.Converters.WifiSensor
 
     public static class WifiSensorJsonDecoder
     {
-        public static WifiSensorMessage Parse(JObject? job)
-        {
-            ArgumentNullException.ThrowIfNull(job);
-            var msg = new WifiSensorMessage();
-            foreach (var ch in DeviceValueHelper.ReadCommon(job, (sn, kind, interval, reg, mask, time) =>
-                (msg.Sn, msg.Kind, msg.Interval, msg.AStateReg, msg.AStateMask, msg.TimeDeviceSample) = (sn, kind, interval, reg, mask, time)))
+        public static WifiSensorMessage Parse(JObject? job) =>
+            DeviceValueHelper.ReadWifiLike<WifiSensorMessage, WifiSensorChannel>(job, (ch, reading) =>
             {
-                var (value, isCorrect, error) = DeviceValueHelper.ParseHexValue(DeviceValueHelper.Required<string>(ch, "Val"));
                 var channel = new WifiSensorAnalogChannel
                 {
                     Number = DeviceValueHelper.Required<int>(ch, "Nr"),
                     Quantity = ch["Quant"]?.Value<string>() ?? string.Empty,
                     Unit = ch["Unit"]?.Value<string>() ?? string.Empty,
                     DecimalPlaces = ch["Dec"]?.Value<byte>() ?? 0,
-                    Value = value,
-                    IsValueCorrect = isCorrect,
-                    ValueError = error
+                    Value = reading.value,
+                    IsValueCorrect = reading.isCorrect,
+                    ValueError = reading.error
                 };
                 (channel.Alarm1, channel.Alarm2) = DeviceValueHelper.ParseAlarms(ch["Alarm"]);
-                msg.Channels.Add(channel);
-            }
-            return msg;
-        }
+                return channel;
+            });
     }
 }
 
@@ -181,35 +187,28 @@ namespace EvranixIotConsumerCommon.Converters.WebSensor2
         /// <summary>
         /// A channel with BinDesc [on-text, off-text] is binary; any other is analog.
         /// </summary>
-        public static WebSensor2Message Parse(JObject? job)
-        {
-            ArgumentNullException.ThrowIfNull(job);
-            var msg = new WebSensor2Message();
-            foreach (var ch in DeviceValueHelper.ReadCommon(job, (sn, kind, interval, reg, mask, time) =>
-                (msg.Sn, msg.Kind, msg.Interval, msg.AStateReg, msg.AStateMask, msg.TimeDeviceSample) = (sn, kind, interval, reg, mask, time)))
+        public static WebSensor2Message Parse(JObject? job) =>
+            DeviceValueHelper.ReadWifiLike<WebSensor2Message, WebSensor2Channel>(job, (ch, reading) =>
             {
-                var (value, isCorrect, error) = DeviceValueHelper.ParseHexValue(DeviceValueHelper.Required<string>(ch, "Val"));
                 WebSensor2Channel channel = ch["BinDesc"] is JArray binDesc
                     ? new WebSensor2BinaryChannel
                     {
                         BinDescs1 = binDesc[0].Value<string>() ?? string.Empty,
                         BinDescs0 = binDesc[1].Value<string>() ?? string.Empty,
-                        State = value != 0
+                        State = reading.value != 0
                     }
                     : new WebSensor2AnalogChannel
                     {
                         Unit = ch["Unit"]?.Value<string>() ?? string.Empty,
                         Dec = ch["Dec"]?.Value<byte>() ?? 0,
-                        Value = value,
-                        IsValueCorrect = isCorrect,
-                        ValueError = error
+                        Value = reading.value,
+                        IsValueCorrect = reading.isCorrect,
+                        ValueError = reading.error
                     };
                 channel.Nr = DeviceValueHelper.Required<int>(ch, "Nr");
                 channel.Quant = ch["Quant"]?.Value<string>() ?? string.Empty;
                 (channel.Alarm1, channel.Alarm2) = DeviceValueHelper.ParseAlarms(ch["Alarm"]);
-                msg.Channels.Add(channel);
-            }
-            return msg;
-        }
+                return channel;
+            });
     }
 }

@@ -2,15 +2,8 @@
 // DataProcCommon.Model.Message): the messages the JSON decoders fill, with the members the service reads.
 namespace EvranixIotConsumerCommon.Model.Message
 {
-    public class WifiSensorMessage
+    public class WifiSensorMessage : DataProcCommon.Model.Message.WifiLikeMessage<WifiSensorChannel>
     {
-        public string Sn { get; set; } = string.Empty;
-        public int Kind { get; set; }
-        public int Interval { get; set; }
-        public int AStateReg { get; set; }
-        public int AStateMask { get; set; }
-        public DateTime TimeDeviceSample { get; set; }
-        public List<WifiSensorChannel> Channels { get; } = new();
     }
 
     public abstract class WifiSensorChannel
@@ -89,7 +82,10 @@ namespace EvranixIotConsumerCommon.Model.Message
 
 namespace DataProcCommon.Model.Message
 {
-    public class WebSensor2Message
+    /// <summary>
+    /// The fields WiFi sensors and newer web sensors share.
+    /// </summary>
+    public abstract class WifiLikeMessage<TChannel>
     {
         public string Sn { get; set; } = string.Empty;
         public int Kind { get; set; }
@@ -97,7 +93,11 @@ namespace DataProcCommon.Model.Message
         public int AStateReg { get; set; }
         public int AStateMask { get; set; }
         public DateTime TimeDeviceSample { get; set; }
-        public List<WebSensor2Channel> Channels { get; } = new();
+        public List<TChannel> Channels { get; } = new();
+    }
+
+    public class WebSensor2Message : WifiLikeMessage<WebSensor2Channel>
+    {
     }
 
     public abstract class WebSensor2Channel

@@ -54,18 +54,25 @@ namespace WebSensorParser.Verifiers
         public bool HasChannel(int channel) => Channels.Contains(channel);
     }
 
-    public class TxxxxVerifier : BaseVerifier
+    /// <summary>
+    /// Flat messages: one value per quantity, alarms as one low and one high byte.
+    /// </summary>
+    public abstract class FlatVerifier : BaseVerifier
     {
         public TxHxDiag Diag { get; } = new();
         public string TempU { get; set; } = "n/a";
         public string CompTypeCDB { get; set; } = "n/a";
-        public string PressureU { get; set; } = "n/a";
         public double Temp { get; set; }
         public double RelHum { get; set; }
         public double CompQuant { get; set; }
-        public double Pressure { get; set; }
         public byte AlarmsLo { get; set; }
         public byte AlarmsHi { get; set; }
+    }
+
+    public class TxxxxVerifier : FlatVerifier
+    {
+        public string PressureU { get; set; } = "n/a";
+        public double Pressure { get; set; }
     }
 
     public class HxxxxVerifier : TxxxxVerifier
@@ -77,20 +84,12 @@ namespace WebSensorParser.Verifiers
         public bool In3 { get; set; }
     }
 
-    public class TxxxxCO2Verifier : BaseVerifier
+    public class TxxxxCO2Verifier : FlatVerifier
     {
-        public TxHxDiag Diag { get; } = new();
-        public string TempU { get; set; } = "n/a";
-        public string CompTypeCDB { get; set; } = "n/a";
-        public double Temp { get; set; }
-        public double RelHum { get; set; }
-        public double CompQuant { get; set; }
         public int CO2 { get; set; }
         public bool Lev1 { get; set; }
         public bool Lev2 { get; set; }
         public bool Lev3 { get; set; }
-        public byte AlarmsLo { get; set; }
-        public byte AlarmsHi { get; set; }
     }
 
     public class HxxxxCO2Verifier : TxxxxCO2Verifier

@@ -92,50 +92,49 @@ namespace WebSensorParserNetStd.Converters
 
         private static T ReadTxxxx<T>(XElement msg, T v) where T : TxxxxVerifier
         {
-            ReadFlatCommon(msg, v, v.Diag, out string tempU, out string compType, out double temp, out double relHum, out double compQuant);
-            (v.TempU, v.CompTypeCDB, v.Temp, v.RelHum, v.CompQuant) = (tempU, compType, temp, relHum, compQuant);
+            ReadFlat(msg, v);
             v.PressureU = Text(msg, "pressureU") ?? "n/a";
             v.Pressure = Double(msg, "pressure");
             if (v.PressureU != "n/a")
             {
                 v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.PressIS);
             }
-            (v.AlarmsLo, v.AlarmsHi) = AlarmBytes(Text(msg, "alarms"));
             return v;
         }
 
         private static T ReadCO2<T>(XElement msg, T v) where T : TxxxxCO2Verifier
         {
-            ReadFlatCommon(msg, v, v.Diag, out string tempU, out string compType, out double temp, out double relHum, out double compQuant);
-            (v.TempU, v.CompTypeCDB, v.Temp, v.RelHum, v.CompQuant) = (tempU, compType, temp, relHum, compQuant);
+            ReadFlat(msg, v);
             v.CO2 = Int(msg, "co2");
             v.Lev1 = Bool(msg, "lev1");
             v.Lev2 = Bool(msg, "lev2");
             v.Lev3 = Bool(msg, "lev3");
-            (v.AlarmsLo, v.AlarmsHi) = AlarmBytes(Text(msg, "alarms"));
             return v;
         }
 
-        private static void ReadFlatCommon(XElement msg, BaseVerifier v, TxHxDiag diag,
-            out string tempU, out string compType, out double temp, out double relHum, out double compQuant)
+        /// <summary>
+        /// The elements every flat message has; a quantity is present when its unit or value says so.
+        /// </summary>
+        private static void ReadFlat(XElement msg, FlatVerifier v)
         {
             ReadHeader(msg, v, "passKey", "device", "timer");
-            tempU = Text(msg, "tempU") ?? "n/a";
-            compType = Text(msg, "compType") ?? "n/a";
-            temp = Double(msg, "temp");
-            relHum = Text(msg, "relHum") == null ? -9999 : Double(msg, "relHum");
-            compQuant = Double(msg, "compQuant");
-            if (tempU != "n/a")
+            v.TempU = Text(msg, "tempU") ?? "n/a";
+            v.CompTypeCDB = Text(msg, "compType") ?? "n/a";
+            v.Temp = Double(msg, "temp");
+            v.RelHum = Text(msg, "relHum") == null ? -9999 : Double(msg, "relHum");
+            v.CompQuant = Double(msg, "compQuant");
+            (v.AlarmsLo, v.AlarmsHi) = AlarmBytes(Text(msg, "alarms"));
+            if (v.TempU != "n/a")
             {
-                diag.Quantities.Add(TxHxDiag.QuantityEnum.TempIS);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.TempIS);
             }
-            if (relHum != -9999)
+            if (v.RelHum != -9999)
             {
-                diag.Quantities.Add(TxHxDiag.QuantityEnum.RelHumIS);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.RelHumIS);
             }
-            if (compType != "n/a")
+            if (v.CompTypeCDB != "n/a")
             {
-                diag.Quantities.Add(TxHxDiag.QuantityEnum.CompQuantOP);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.CompQuantOP);
             }
         }
 

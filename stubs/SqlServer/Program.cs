@@ -4,7 +4,7 @@ using System.Text.Json;
 using SqlServerStandIn;
 
 string settingsPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "sqlserver.json"));
-var settings = JsonSerializer.Deserialize<SqlServerSettings>(File.ReadAllText(settingsPath))
+var settings = JsonSerializer.Deserialize<SqlServerSettings>(File.ReadAllText(settingsPath), new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip })
     ?? throw new InvalidDataException($"No settings in {settingsPath}.");
 // A relative data folder lies beside the settings file.
 settings.DataFolder = Path.Combine(Path.GetDirectoryName(settingsPath)!, settings.DataFolder);

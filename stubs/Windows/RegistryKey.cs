@@ -42,7 +42,7 @@ namespace Microsoft.Win32
                 return keys;
             }
 
-            using var doc = JsonDocument.Parse(File.ReadAllText(file));
+            using var doc = JsonDocument.Parse(File.ReadAllText(file), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
             foreach (var key in doc.RootElement.EnumerateObject())
             {
                 var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

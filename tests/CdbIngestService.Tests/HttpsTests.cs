@@ -102,7 +102,7 @@ public sealed class HttpsTests : IClassFixture<HttpsTests.HttpsService>
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("", body);
         var row = await _https.Database.RowAsync("procInsertOnlineWS2", 9001);
-        UploadTests.AssertRow(row, ("src_name", $"SOAP server at 127.0.0.1:{_https.PortSsl}"), ("alarms_2", "0x01"));
+        TestDatabase.AssertRow(row, ("src_name", $"SOAP server at 127.0.0.1:{_https.PortSsl}"), ("alarms_2", "0x01"));
     }
 
     [Fact]

@@ -49,12 +49,15 @@ public sealed class ServiceStartTests : IClassFixture<ServiceStartTests.NoDataba
     [Fact]
     public async Task Ingest_RefusesRequestsThatFailTheChecks()
     {
+        // The body waits for "100 Continue", which a refused request never gets.
         var chunked = new HttpRequestMessage(HttpMethod.Post, "/ingest") { Content = new StringContent("{}") };
         chunked.Headers.TransferEncodingChunked = true;
+        chunked.Headers.ExpectContinue = true;
         Assert.Equal(HttpStatusCode.LengthRequired, (await _service.Http.SendAsync(chunked)).StatusCode);
 
-        var tooLarge = await _service.Http.PostAsync("/ingest", new StringContent(new string(' ', 64 * 1024 + 1)));
-        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
+        var tooLarge = new HttpRequestMessage(HttpMethod.Post, "/ingest") { Content = new StringContent(new string(' ', 64 * 1024 + 1)) };
+        tooLarge.Headers.ExpectContinue = true;
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, (await _service.Http.SendAsync(tooLarge)).StatusCode);
 
         // HttpsRequiredWS2 is on by default: a newer web sensor may not upload over plain HTTP.
         var ws2 = await _service.Http.PostAsync("/ingest", new StringContent(Payloads.WifiLike(5, "1", "")));
@@ -89,5 +92,22 @@ public sealed class IngestQueueTests
             Assert.InRange(delay.TotalSeconds, seconds - 0.5, seconds + 0.5);
         }
         Assert.Equal(expected.Length, item.RetryCount);
+    }
+
+    [Fact]
+    public async Task FullQueue_DropsTheOldestUpload_AndCountsItFailed()
+    {
+        var statistics = new Services.Statistics();
+        var queue = new IngestQueue(Microsoft.Extensions.Options.Options.Create(new Configuration.IngestServiceOptions { RequestsInQueueLimit = 2 }), statistics);
+
+        foreach (byte payload in new byte[] { 1, 2, 3 })
+        {
+            await queue.WriteAsync(new IngestQueue.Item([payload], "127.0.0.1", 80, "127.0.0.1", DateTime.UtcNow));
+        }
+
+        Assert.Equal(2, queue.Count);
+        Assert.Equal(1, statistics.FailedStoreSamples);
+        Assert.Equal(2, (await queue.ReadAsync())!.Payload[0]);
+        Assert.Equal(3, (await queue.ReadAsync())!.Payload[0]);
     }
 }

@@ -42,5 +42,15 @@ public sealed class TestDatabase : IDisposable
         return row!.Value;
     }
 
+    /// <summary>Each named column holds the value, compared as JSON.</summary>
+    public static void AssertRow(JsonElement row, params (string name, object? value)[] expected)
+    {
+        foreach (var (name, value) in expected)
+        {
+            var actual = row.GetProperty(name);
+            Assert.True(JsonSerializer.Serialize(value) == actual.GetRawText(), $"{name}: expected {JsonSerializer.Serialize(value)}, stored {actual.GetRawText()}");
+        }
+    }
+
     public void Dispose() => Sql.Dispose();
 }

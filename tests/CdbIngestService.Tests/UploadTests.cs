@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using static CdbIngestService.Tests.TestDatabase;
 
 namespace CdbIngestService.Tests;
 
@@ -46,15 +47,6 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
     private List<JsonElement> Rows(string procedure) => _db.Database.Rows("dldb_writer." + procedure);
 
     private static string Local(DateTime utc) => utc.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff");
-
-    public static void AssertRow(JsonElement row, params (string name, object? value)[] expected)
-    {
-        foreach (var (name, value) in expected)
-        {
-            var actual = row.GetProperty(name);
-            Assert.True(JsonSerializer.Serialize(value) == actual.GetRawText(), $"{name}: expected {JsonSerializer.Serialize(value)}, stored {actual.GetRawText()}");
-        }
-    }
 
     [Fact]
     public async Task Soap_TxHxFamily_StoredByTxHxCompleteSample()
@@ -202,7 +194,7 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
         Assert.Equal(2, events.Count);
         Assert.All(events, e => AssertRow(e, ("id_event_level", 3), ("id_event_type", 4), ("id_user", null), ("origin", null)));
         Assert.Contains("{\"JsonType\":2,\"Kind\":5101}", events[0].GetProperty("description").GetString());
-        Assert.Empty(Rows("procInsertOnlineWS2").Where(r => r.GetProperty("serial_number").GetInt32() == 8001));
+        Assert.DoesNotContain(Rows("procInsertOnlineWS2"), r => r.GetProperty("serial_number").GetInt32() == 8001);
 
         string diag = (await _db.Service.Http.GetStringAsync("/diag")).Replace("\r", "");
         Assert.Contains("<dt>Failed to parse requests</dt>\n<dd>1</dd>", diag);
