@@ -172,7 +172,6 @@ namespace WebSensorParser.Verifiers
             public bool AlarmHi { get; set; }
         }
 
-        public string Name { get; set; } = string.Empty;
         public List<VerifiedChan> VerifiedChans { get; } = new();
     }
 

@@ -160,7 +160,6 @@ namespace WebSensorParserNetStd.Converters
         private static T ReadDynSens<T>(XElement msg, T v) where T : DynSensVerifierBase
         {
             ReadHeader(msg, v, "sn", "kind", "tmr");
-            v.Name = Text(msg, "name") ?? string.Empty;
             foreach (var (num, ch) in Channels(msg))
             {
                 string? b0 = Text(ch, "b0");

@@ -81,7 +81,7 @@ internal sealed class Datalogger(SqlServerSettings settings)
         if (!session.Database.Equals(settings.Database, StringComparison.OrdinalIgnoreCase)
             || !Procedures.TryGetValue(name, out var declared))
         {
-            session.Error(response, 2812, $"Could not find stored procedure '{requestedName}'.", shortName);
+            session.Error(response, 2812, $"Could not find stored procedure '{requestedName}'.", procedure: shortName);
             return;
         }
         name = Procedures.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
@@ -89,7 +89,7 @@ internal sealed class Datalogger(SqlServerSettings settings)
 
         if (schema != "dbo" && !settings.HasRole("dldb_writer") && !settings.HasRole("db_owner"))
         {
-            session.Error(response, 229, $"The EXECUTE permission was denied on the object '{shortName}', database '{settings.Database}', schema '{schema}'.", shortName);
+            session.Error(response, 229, $"The EXECUTE permission was denied on the object '{shortName}', database '{settings.Database}', schema '{schema}'.", procedure: shortName);
             return;
         }
 
@@ -99,7 +99,7 @@ internal sealed class Datalogger(SqlServerSettings settings)
             string paramName = p.Name.TrimStart('@');
             if (!declared.Contains(paramName, StringComparer.OrdinalIgnoreCase))
             {
-                session.Error(response, 8145, $"@{paramName} is not a parameter for procedure {shortName}.", shortName);
+                session.Error(response, 8145, $"@{paramName} is not a parameter for procedure {shortName}.", procedure: shortName);
                 return;
             }
             args[declared.First(d => d.Equals(paramName, StringComparison.OrdinalIgnoreCase))] = p.Value;
@@ -107,7 +107,7 @@ internal sealed class Datalogger(SqlServerSettings settings)
         string? missing = declared.FirstOrDefault(d => !args.ContainsKey(d));
         if (missing != null)
         {
-            session.Error(response, 201, $"Procedure or function '{shortName}' expects parameter '@{missing}', which was not supplied.", shortName);
+            session.Error(response, 201, $"Procedure or function '{shortName}' expects parameter '@{missing}', which was not supplied.", procedure: shortName);
             return;
         }
 

@@ -227,7 +227,6 @@ internal sealed class TdsReader(byte[] data)
 /// </summary>
 internal sealed class TokenWriter
 {
-    public const ushort DoneMore = 0x0001;
     public const ushort DoneError = 0x0002;
     public const ushort DoneCount = 0x0010;
     public const byte Done = 0xFD;

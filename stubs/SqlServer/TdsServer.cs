@@ -319,7 +319,7 @@ internal sealed class TdsConnection(Stream network, SqlServerSettings settings, 
             string name = use.Groups[1].Value.Replace("]]", "]");
             if (!IsConfigured(name) && !SystemDatabases.Contains(name, StringComparer.OrdinalIgnoreCase))
             {
-                return Fail(response, 911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.", doneToken);
+                return Error(response, 911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.", doneToken);
             }
             response.EnvChange(1, name, Database);
             Database = name;
@@ -343,26 +343,21 @@ internal sealed class TdsConnection(Stream network, SqlServerSettings settings, 
         }
         else if (text.Contains("FROM keyVersion", StringComparison.OrdinalIgnoreCase))
         {
-            return Fail(response, 208, "Invalid object name 'keyVersion'.", doneToken);
+            return Error(response, 208, "Invalid object name 'keyVersion'.", doneToken);
         }
         else
         {
-            return Fail(response, 102, "The SQL Server stand-in does not run this statement: " + text, doneToken);
+            return Error(response, 102, "The SQL Server stand-in does not run this statement: " + text, doneToken);
         }
         return true;
     }
 
-    private static bool Fail(TokenWriter response, int number, string message, byte doneToken)
-    {
-        response.Error(number, 16, message, ServerName);
-        response.DoneToken(doneToken, TokenWriter.DoneError);
-        return false;
-    }
-
-    public void Error(TokenWriter response, int number, string message, string procedure)
+    /// <summary>An error and the done token that ends the failed request; always false.</summary>
+    public bool Error(TokenWriter response, int number, string message, byte doneToken = TokenWriter.DoneProc, string procedure = "")
     {
         response.Error(number, 16, message, ServerName, procedure);
-        response.DoneToken(TokenWriter.DoneProc, TokenWriter.DoneError);
+        response.DoneToken(doneToken, TokenWriter.DoneError);
+        return false;
     }
 }
 

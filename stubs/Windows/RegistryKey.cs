@@ -22,14 +22,7 @@ namespace Microsoft.Win32
 
         public static RegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view)
         {
-            string hive = hKey switch
-            {
-                RegistryHive.LocalMachine => "HKEY_LOCAL_MACHINE",
-                RegistryHive.CurrentUser => "HKEY_CURRENT_USER",
-                RegistryHive.ClassesRoot => "HKEY_CLASSES_ROOT",
-                RegistryHive.Users => "HKEY_USERS",
-                _ => "HKEY_CURRENT_CONFIG"
-            };
+            string hive = hKey == RegistryHive.LocalMachine ? "HKEY_LOCAL_MACHINE" : hKey.ToString();
             return new RegistryKey(Load(), hive);
         }
 
