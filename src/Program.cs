@@ -44,7 +44,7 @@ namespace CdbIngestService
                  * ContentRootPath would be c:\Windows\system32 as well */
 				ContentRootPath = AppContext.BaseDirectory,
 				Args = [],
-                EnvironmentName = Environments.Development
+                EnvironmentName = Environments.Production
 			});
             builder.Services.AddWindowsService(options =>
 			{

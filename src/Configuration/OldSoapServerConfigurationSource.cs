@@ -106,10 +106,10 @@ namespace CdbIngestService.Configuration
                 // Windows authentication is the default; only an OSAuthent value other than "Yes"
                 // (any case) switches to SQL login with user and password. The user name and
                 // password are still required either way.
-                string dbConStr = $"Server={server};Database={database};Integrated Security=True;Encrypt=True;TrustServerCertificate=True;";
+                string dbConStr = $"Server={server};Database={database};Integrated Security=True;Encrypt=True;TrustServerCertificate=False;";
                 if (!osAuthent.Equals("Yes", StringComparison.OrdinalIgnoreCase))
                 {
-                    dbConStr = $"Server={server};Database={database};User Id={user};Password={password};Encrypt=True;TrustServerCertificate=True;";
+                    dbConStr = $"Server={server};Database={database};User Id={user};Password={password};Encrypt=True;TrustServerCertificate=False;";
                 }
                 dict["StoreService:DbConStr"] = dbConStr;
             }

@@ -222,7 +222,7 @@ public partial class StoreService
                 // in the temp data. Null channels are skipped and do not use up that flag.
                 var isFirstInsertBatch = true;
 
-                foreach (var channel in message.Channels.OrderBy(c => c.Number))
+                foreach (var channel in message.Channels.OrderBy(c => c?.Number))
                 {
                     if (channel is null)
                     {

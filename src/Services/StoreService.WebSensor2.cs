@@ -260,7 +260,7 @@ public partial class StoreService
     {
         byte alarms = 0;
 
-        foreach (var channel in channels.OrderBy(c => c.Number))
+        foreach (var channel in channels.OrderBy(c => c?.Number))
         {
             if (channel is null)
             {

@@ -11,7 +11,7 @@ settings.DataFolder = Path.Combine(Path.GetDirectoryName(settingsPath)!, setting
 
 using var server = new TdsServer(settings);
 server.Start();
-Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{server.Port}, database '{settings.Database}', rows in {settings.DataFolder}");
+Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{server.Port}, database '{settings.Database}', rows in {settings.DataFolder}, TLS certificate in {server.CertificateFile}");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();

@@ -32,8 +32,16 @@ public sealed class TdsServer : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
+    /// <summary>
+    /// The public part of the TLS certificate, written by Start: a client that is to validate the
+    /// server trusts this file (for .NET on Linux, SSL_CERT_FILE names it).
+    /// </summary>
+    public string CertificateFile => Path.Combine(_settings.DataFolder, "tls-certificate.pem");
+
     public void Start()
     {
+        Directory.CreateDirectory(_settings.DataFolder);
+        File.WriteAllText(CertificateFile, _certificate.ExportCertificatePem());
         _listener.Start();
         _ = AcceptAsync();
     }
@@ -72,11 +80,18 @@ public sealed class TdsServer : IDisposable
         }
     }
 
-    /// <summary>A self-signed certificate for the TLS the client asks for.</summary>
+    /// <summary>
+    /// A self-signed certificate for the TLS the client asks for, naming this machine as the
+    /// client does: localhost or 127.0.0.1.
+    /// </summary>
     private static X509Certificate2 CreateCertificate()
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=SQL Server stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
         using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
     }

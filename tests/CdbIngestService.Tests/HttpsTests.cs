@@ -38,7 +38,7 @@ public sealed class HttpsTests : IClassFixture<HttpsTests.HttpsService>
         }
 
         /// <summary>The service with HTTPS on portSsl: PEM and DER CA files, a PKCS#12 server certificate.</summary>
-        public ServiceProcess Start(bool disableCliCertValidation, int portSsl) => new(Database.Port,
+        public ServiceProcess Start(bool disableCliCertValidation, int portSsl) => new(Database,
             new()
             {
                 ["PortSsl"] = portSsl,

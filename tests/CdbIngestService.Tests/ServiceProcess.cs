@@ -31,12 +31,14 @@ public sealed class ServiceProcess : IDisposable
         get { lock (_output) return _output.ToString(); }
     }
 
-    /// <param name="dbPort">Port of the SQL Server stand-in; a free port when no database is up.</param>
+    /// <param name="database">The SQL Server stand-in; a free port when no database is up.</param>
     /// <param name="httpServer">Further values of the registry's HttpServer key.</param>
     /// <param name="settings">Configuration keys (Section:Key) over appsettings.json.</param>
     /// <param name="prepare">Lays files into the service's folder before it starts.</param>
-    public ServiceProcess(int? dbPort = null, Dictionary<string, object>? httpServer = null,
-        Dictionary<string, string>? settings = null, string dbPassword = DbPassword, Action<string>? prepare = null)
+    /// <param name="trustDatabase">Whether the service trusts the database's TLS certificate.</param>
+    public ServiceProcess(TestDatabase? database = null, Dictionary<string, object>? httpServer = null,
+        Dictionary<string, string>? settings = null, string dbPassword = DbPassword, Action<string>? prepare = null,
+        bool trustDatabase = true)
     {
         Dir = Directory.CreateTempSubdirectory("cdbingest-").FullName;
         prepare?.Invoke(Dir);
@@ -52,7 +54,7 @@ public sealed class ServiceProcess : IDisposable
         {
             [baseKey + "DbConnPars"] = new Dictionary<string, object>
             {
-                ["Server"] = $"127.0.0.1,{dbPort ?? FreePort()}",
+                ["Server"] = $"127.0.0.1,{database?.Port ?? FreePort()}",
                 ["OSAuthent"] = "No",
                 ["User_Name"] = DbUser,
                 // The registry keeps the password XOR-ed with 0xBA, byte by byte in Latin-1.
@@ -74,6 +76,10 @@ public sealed class ServiceProcess : IDisposable
         start.Environment["EVENTLOG_FILE"] = EventLogFile;
         start.Environment["DOTNET_SYSTEM_NET_DISABLEIPV6"] = "1";
         start.Environment["ServiceLogger__Sinks__File__Path"] = LogFile;
+        if (database != null && trustDatabase)
+        {
+            start.Environment["SSL_CERT_FILE"] = database.Sql.CertificateFile;
+        }
         foreach (var (key, value) in settings ?? new())
         {
             start.Environment[key.Replace(":", "__")] = value;

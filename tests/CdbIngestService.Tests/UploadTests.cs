@@ -16,7 +16,7 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
         public TestDatabase Database { get; } = new();
         public ServiceProcess Service { get; }
 
-        public DatabaseService() => Service = new ServiceProcess(Database.Port, new() { ["HttpsRequiredWS2"] = "0" }, new()
+        public DatabaseService() => Service = new ServiceProcess(Database, new() { ["HttpsRequiredWS2"] = "0" }, new()
         {
             ["IngestService:RetryCountLimit"] = "1",
             ["IngestService:SuppressDuplicateErrorsForMinutes"] = "0"
@@ -217,10 +217,20 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
     [Fact]
     public async Task Diag_WithAWrongPassword_ShowsBadUsernameOrPassword()
     {
-        using var service = new ServiceProcess(_db.Database.Port, dbPassword: "not the password");
+        using var service = new ServiceProcess(_db.Database, dbPassword: "not the password");
 
         string diag = await service.Http.GetStringAsync("/diag");
 
         Assert.Contains("<li class=\"failed\">Failed: Bad username or password.</li>", diag);
+    }
+
+    [Fact]
+    public async Task Diag_WithADatabaseCertificateTheMachineDoesNotTrust_ShowsServerUnreachable()
+    {
+        using var service = new ServiceProcess(_db.Database, trustDatabase: false);
+
+        string diag = await service.Http.GetStringAsync("/diag");
+
+        Assert.Contains("<li class=\"failed\">Failed: Server unreachable.</li>", diag);
     }
 }
