@@ -14,7 +14,10 @@ public sealed class SqlServerSettings
     public List<string> Roles { get; set; } = new();
     public int DbVersionMajor { get; set; }
     public int DbVersionMinor { get; set; }
-    /// <summary>Where stored rows go, one &lt;procedure name&gt;.jsonl file per procedure.</summary>
+    /// <summary>
+    /// Where stored rows go, one &lt;procedure name&gt;.jsonl file per procedure, and the public part of
+    /// the TLS certificate (tls-certificate.pem).
+    /// </summary>
     public string DataFolder { get; set; } = "data";
 
     public bool HasRole(string role) => Roles.Contains(role, StringComparer.OrdinalIgnoreCase);

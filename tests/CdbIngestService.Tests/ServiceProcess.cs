@@ -31,7 +31,7 @@ public sealed class ServiceProcess : IDisposable
         get { lock (_output) return _output.ToString(); }
     }
 
-    /// <param name="database">The SQL Server stand-in; a free port when no database is up.</param>
+    /// <param name="database">The SQL Server stand-in; null points the service at a free port, where no database is up.</param>
     /// <param name="httpServer">Further values of the registry's HttpServer key.</param>
     /// <param name="settings">Configuration keys (Section:Key) over appsettings.json.</param>
     /// <param name="prepare">Lays files into the service's folder before it starts.</param>

@@ -214,23 +214,15 @@ public sealed class UploadTests : IClassFixture<UploadTests.DatabaseService>
         Assert.DoesNotContain("class=\"failed\">Failed", diag);
     }
 
-    [Fact]
-    public async Task Diag_WithAWrongPassword_ShowsBadUsernameOrPassword()
+    [Theory]
+    [InlineData("not the password", true, "Failed: Bad username or password.")]
+    [InlineData(ServiceProcess.DbPassword, false, "Failed: Server unreachable.")]
+    public async Task Diag_ShowsWhyTheDatabaseRefusesTheService(string password, bool trustDatabase, string failure)
     {
-        using var service = new ServiceProcess(_db.Database, dbPassword: "not the password");
+        using var service = new ServiceProcess(_db.Database, dbPassword: password, trustDatabase: trustDatabase);
 
         string diag = await service.Http.GetStringAsync("/diag");
 
-        Assert.Contains("<li class=\"failed\">Failed: Bad username or password.</li>", diag);
-    }
-
-    [Fact]
-    public async Task Diag_WithADatabaseCertificateTheMachineDoesNotTrust_ShowsServerUnreachable()
-    {
-        using var service = new ServiceProcess(_db.Database, trustDatabase: false);
-
-        string diag = await service.Http.GetStringAsync("/diag");
-
-        Assert.Contains("<li class=\"failed\">Failed: Server unreachable.</li>", diag);
+        Assert.Contains($"<li class=\"failed\">{failure}</li>", diag);
     }
 }
