@@ -28,9 +28,9 @@ public partial class StoreService
         parameters.Add(name: "sample_date", value: sampleDate, dbType: DbType.DateTime);
         parameters.Add(name: "serial_number", value: verifier.PassKey, dbType: DbType.Int32);
         parameters.Add(name: "sens_code", value: verifier.Device, dbType: DbType.Int32);
-        parameters.Add(name: "has_t", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.T), dbType: DbType.Boolean);
-        parameters.Add(name: "has_rh", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.HUM), dbType: DbType.Boolean);
-        parameters.Add(name: "has_cv", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.COMP), dbType: DbType.Boolean);
+        parameters.Add(name: "has_t", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.Temp), dbType: DbType.Boolean);
+        parameters.Add(name: "has_rh", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.RelHum), dbType: DbType.Boolean);
+        parameters.Add(name: "has_cv", value: verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.CompQuant), dbType: DbType.Boolean);
         // This sample type carries no pressure or binary inputs, so these flags are fixed at false
         // and the matching values below are placeholders.
         parameters.Add(name: "has_p", value: false, dbType: DbType.Boolean);

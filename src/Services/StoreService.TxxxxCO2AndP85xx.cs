@@ -44,9 +44,9 @@ namespace CdbIngestService.Services
 			parameters.Add("sens_code", verifier.Device, DbType.Int32);
 			//
 			// Boolean Table Entries
-			parameters.Add("has_t", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.Temperature), DbType.Boolean);
+			parameters.Add("has_t", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.Temp), DbType.Boolean);
 			parameters.Add("has_rh", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.RelHum), DbType.Boolean);
-			parameters.Add("has_cv", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.CompValue), DbType.Boolean);
+			parameters.Add("has_cv", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.CompQuant), DbType.Boolean);
 			// Pressure and binary inputs are always reported absent for this device, and alarms
 			// always present, whatever the diagnostics say.
 			parameters.Add("has_p", false, DbType.Boolean);

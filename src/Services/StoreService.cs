@@ -95,10 +95,10 @@ VALUES (@description)";
         storedProcedureParameters.Add("sens_code", verifier.Device, DbType.Int32);
 
         // Capability flags
-        storedProcedureParameters.Add("has_t", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.TempIS), DbType.Boolean);
-        storedProcedureParameters.Add("has_rh", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.RelHumIS), DbType.Boolean);
-        storedProcedureParameters.Add("has_cv", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.CompQuantOP), DbType.Boolean);
-        storedProcedureParameters.Add("has_p", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.PressIS), DbType.Boolean);
+        storedProcedureParameters.Add("has_t", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.Temp), DbType.Boolean);
+        storedProcedureParameters.Add("has_rh", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.RelHum), DbType.Boolean);
+        storedProcedureParameters.Add("has_cv", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.CompQuant), DbType.Boolean);
+        storedProcedureParameters.Add("has_p", verifier.Diag.HasQuantity(TxHxDiag.QuantityEnum.Pressure), DbType.Boolean);
         storedProcedureParameters.Add("has_bin_inputs", verifier.Diag.HasBinInputs, DbType.Boolean);
         // This is always true for this sample type, whatever the diagnostics report; only the
         // other capability flags depend on verifier.Diag.

@@ -17,24 +17,12 @@ namespace WebSensorParser.Verifiers
     /// </summary>
     public class TxHxDiag
     {
-        /// <summary>
-        /// The callers name the same quantity in several ways; each name is a member.
-        /// </summary>
         public enum QuantityEnum
         {
-            TempIS,
-            RelHumIS,
-            CompQuantOP,
-            PressIS,
-            Temp = TempIS,
-            T = TempIS,
-            Temperature = TempIS,
-            RelHum = RelHumIS,
-            HUM = RelHumIS,
-            CompQuant = CompQuantOP,
-            COMP = CompQuantOP,
-            CompValue = CompQuantOP,
-            Pressure = PressIS
+            Temp,
+            RelHum,
+            CompQuant,
+            Pressure
         }
 
         internal HashSet<QuantityEnum> Quantities { get; } = new();

@@ -97,7 +97,7 @@ namespace WebSensorParserNetStd.Converters
             v.Pressure = Double(msg, "pressure");
             if (v.PressureU != "n/a")
             {
-                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.PressIS);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.Pressure);
             }
             return v;
         }
@@ -126,15 +126,15 @@ namespace WebSensorParserNetStd.Converters
             (v.AlarmsLo, v.AlarmsHi) = AlarmBytes(Text(msg, "alarms"));
             if (v.TempU != "n/a")
             {
-                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.TempIS);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.Temp);
             }
             if (v.RelHum != -9999)
             {
-                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.RelHumIS);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.RelHum);
             }
             if (v.CompTypeCDB != "n/a")
             {
-                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.CompQuantOP);
+                v.Diag.Quantities.Add(TxHxDiag.QuantityEnum.CompQuant);
             }
         }
 
