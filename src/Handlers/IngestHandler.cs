@@ -213,12 +213,12 @@ public class IngestHandler
                 return (true, CertsContainer.SslDevSerie.ULogger);
             }
             JObject? job;
-            int likeType = (int)LikeWifiSensJsonDecoderHelper.ParseType(jsonStr, out job);
+            var likeType = LikeWifiSensJsonDecoderHelper.ParseType(jsonStr, out job);
             switch (likeType)
             {
-                case 2:
+                case LikeWifiSensJsonDecoderHelper.DataWifi1_0ReceivedJsonType.WinExpress_Generic0x0150:
                     return (true, CertsContainer.SslDevSerie.WifiSensor);
-                case 5:
+                case LikeWifiSensJsonDecoderHelper.DataWifi1_0ReceivedJsonType.WinExpress_Generic0x0151:
                     return (true, CertsContainer.SslDevSerie.WebSensor2);
                 default:
                     throw new InvalidDataException($"Wifi like payload arrived, but unknown json type ({likeType}): " + jsonStr);

@@ -15,9 +15,9 @@ public sealed class LegacyEventLogWriterDEPRECATED : ILegacyEventLogWriterDEPREC
     /// Single-string overloads use event id 256 and category 1, so the message must fit that
     /// event's single insertion string.
     /// </summary>
-    public void WriteInformation(string value) => Write(256, 1, EventLogEntryType.Information, value);
-    public void WriteWarning(string value) => Write(256, 1, EventLogEntryType.Warning, value);
-    public void WriteError(string value) => Write(256, 1, EventLogEntryType.Error, value);
+    public void WriteInformation(string value) => Write(LegacyEventIds.GenericMessage, LegacyEventIds.DldbSoapServerCategory, EventLogEntryType.Information, value);
+    public void WriteWarning(string value) => Write(LegacyEventIds.GenericMessage, LegacyEventIds.DldbSoapServerCategory, EventLogEntryType.Warning, value);
+    public void WriteError(string value) => Write(LegacyEventIds.GenericMessage, LegacyEventIds.DldbSoapServerCategory, EventLogEntryType.Error, value);
 
 
     public void WriteInformation(int eventId, short categoryId, params string[] values) => Write(eventId, categoryId, EventLogEntryType.Information, values);

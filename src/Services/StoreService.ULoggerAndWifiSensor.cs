@@ -138,7 +138,7 @@ public partial class StoreService
     {
         // Bit 6 of AState selects the interval: set uses IntervalPowerMode, clear uses
         // IntervalBatteryMode.
-        return GetULoggerAStateFlag((ushort)message.AState, 6 /* PowerMode */) ?
+        return GetULoggerAStateFlag((ushort)message.AState, (byte)uLoggerStates.PowerMode) ?
             message.IntervalPowerMode :
             message.IntervalBatteryMode;
     }

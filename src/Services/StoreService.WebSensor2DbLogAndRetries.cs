@@ -270,6 +270,6 @@ public partial class StoreService
 		ex.Errors.Cast<SqlError>().Any(error => error.Number is
 			-2 or 53 or 1205 or 10053 or 10054 or 10060);
 
-	private static int _sourceTypeDbValue = 2;
+	private static int _sourceTypeDbValue = (int)SourceTypeEnum.SoapServer;
 }
 }
