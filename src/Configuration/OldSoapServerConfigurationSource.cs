@@ -150,12 +150,11 @@ namespace CdbIngestService.Configuration
             {
                 throw new InvalidOperationException($@"Registry value '{secPath}\{key}' was not found.");
             }
-            var s = txt!;
-            if (!int.TryParse(s, out _))
+            if (!int.TryParse(txt, out _))
             {
                 throw new InvalidOperationException($@"Registry value '{secPath}\{key}' is not a valid integer.");
             }
-            return s;
+            return txt;
         }
 
         /// <summary>

@@ -244,7 +244,7 @@ public class DiagHandler
             {
                 string httpsBinding = "<span class=\"failed\">HTTPS disabled (not configured)</span>";
                 if (model.PortSsl != null)
-                { httpsBinding = $"HTTPS {model.PortSsl!.Value}"; }
+                { httpsBinding = $"HTTPS {model.PortSsl.Value}"; }
                 sb.AppendLine($"<li>IP address {Html(i.IP)} — ports: HTTP {model.Port}, {httpsBinding}</li>");
             }
         }

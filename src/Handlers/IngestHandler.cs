@@ -209,7 +209,7 @@ public class IngestHandler
             // taken as ULogger. Anything else goes to the Wifi-like type decoder.
             if (StringHelper.StartsWithCharIgnoringLeadingWhitespaceWithinN(jsonStr, 10, '['))
             {
-                ULoggerMessage message = new ULoggerDataSampleJsonDecoder().Parse(jsonStr);
+                new ULoggerDataSampleJsonDecoder().Parse(jsonStr);
                 return (true, CertsContainer.SslDevSerie.ULogger);
             }
             JObject? job;

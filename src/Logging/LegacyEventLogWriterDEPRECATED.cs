@@ -29,6 +29,6 @@ public sealed class LegacyEventLogWriterDEPRECATED : ILegacyEventLogWriterDEPREC
     static void Write(int eventId, short categoryId, EventLogEntryType entryType, params string[] values)
     {
         var ei = new EventInstance(eventId, categoryId, entryType);
-        EventLog.WriteEvent(SourceName, ei, values.Cast<object>().ToArray());
+        EventLog.WriteEvent(SourceName, ei, values);
     }
 }

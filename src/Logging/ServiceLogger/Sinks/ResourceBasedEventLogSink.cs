@@ -46,7 +46,7 @@ public sealed class ResourceBasedEventLogSink : ISink
             // the log level.
             var eventInstance = new EventInstance(
                 LegacyDelphiSoapServerEventIds.GenericMessage,
-                (int)LegacyDelphiSoapServerEventIds.GenericCategory,
+                LegacyDelphiSoapServerEventIds.GenericCategory,
                 MapEntryType(entry.LogLevel)
             );
             // WriteEvent takes the source name directly, and any failure, such as an unregistered
