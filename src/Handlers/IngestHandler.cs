@@ -126,10 +126,10 @@ public class IngestHandler
                 }
                 else
                 {
-                    string? validatonCrtThumbprintTrusted = certsContainer.GetTrustedCliCertCaThumbprintSha256ByDevSerie(devSerInfo.devSerieFromPayload);
+                    string? validationCrtThumbprintTrusted = certsContainer.GetTrustedCliCertCaThumbprintSha256ByDevSerie(devSerInfo.devSerieFromPayload);
                     // The certificate must chain to the CA registered for the same device family,
                     // so a certificate trusted for one family is rejected for another.
-                    if (validatonCrtThumbprintTrusted != clientCert.MatchedTrustedCaThumbprintSha256)
+                    if (validationCrtThumbprintTrusted != clientCert.MatchedTrustedCaThumbprintSha256)
                     {
                         ctx.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                         return;

@@ -191,8 +191,8 @@ WHERE NAME = @DATABASE";
       conn.Open();
 
       bool isValid;
-      bool versionCheckOk;
-      bool versionCheckResult;
+      bool allObjectsExist;
+      bool keysOk;
       int compareResult;
 
       // 1) procedura existuje?
@@ -219,9 +219,9 @@ WHERE ROUTINE_TYPE = 'PROCEDURE'
 
         cmd.Parameters.Add(new SqlParameter("@version_major", SqlDbType.Int) { Value = major });
         cmd.Parameters.Add(new SqlParameter("@version_minor", SqlDbType.Int) { Value = minor });
-        var paramAllKeysExists = new SqlParameter("@all_exists", SqlDbType.Bit) { Direction = ParameterDirection.Output };
+        var paramAllExists = new SqlParameter("@all_exists", SqlDbType.Bit) { Direction = ParameterDirection.Output };
 
-        cmd.Parameters.Add(paramAllKeysExists);
+        cmd.Parameters.Add(paramAllExists);
         var paramKeyConstraintsOk = new SqlParameter("@keys_ok", SqlDbType.Bit) { Direction = ParameterDirection.Output };
         cmd.Parameters.Add(paramKeyConstraintsOk);
         var paramVersionCheckResult = new SqlParameter("@version_check_result", SqlDbType.Int) { Direction = ParameterDirection.Output };
@@ -233,8 +233,8 @@ WHERE ROUTINE_TYPE = 'PROCEDURE'
 
         // A nonzero return value from the procedure marks the database as corrupted.
         isValid = Convert.ToInt32(paramReturnValue.Value!, CultureInfo.InvariantCulture) == 0;
-        versionCheckOk = Convert.ToBoolean(paramAllKeysExists.Value!, CultureInfo.InvariantCulture);
-        versionCheckResult = Convert.ToBoolean(paramKeyConstraintsOk.Value!, CultureInfo.InvariantCulture);
+        allObjectsExist = Convert.ToBoolean(paramAllExists.Value!, CultureInfo.InvariantCulture);
+        keysOk = Convert.ToBoolean(paramKeyConstraintsOk.Value!, CultureInfo.InvariantCulture);
         compareResult = Convert.ToInt32(paramVersionCheckResult.Value!, CultureInfo.InvariantCulture);
       }
 
@@ -263,7 +263,7 @@ WHERE ROUTINE_TYPE = 'PROCEDURE'
       if (compareResult < 0)
         return VerifyDbIsCdbResult.IsCdbApiVerLowerThanDb;
 
-      if (!(versionCheckOk && versionCheckResult))
+      if (!(allObjectsExist && keysOk))
         return VerifyDbIsCdbResult.CorruptedCdb;
 
       return VerifyDbIsCdbResult.IsCdb;

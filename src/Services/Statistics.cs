@@ -43,19 +43,19 @@ public class Statistics
 
     public void UpdateMaxRequestsInQueue(int currentCnt)
     {
-        UpdateMaxRequestsInQueue(currentCnt, ref _maxRequestsInQueue);
+        UpdateMax(currentCnt, ref _maxRequestsInQueue);
     }
 
     public void UpdateMaxRequestsInRetryQueue(int currentCnt)
     {
-        UpdateMaxRequestsInQueue(currentCnt, ref _maxRequestsInRetryQueue);
+        UpdateMax(currentCnt, ref _maxRequestsInRetryQueue);
     }
 
     /// <summary>
     /// Lock-free maximum. Reread and retry if another thread changed max in between. Example: max
     /// 5, two threads offer 7 and 9, and the result is 9 whatever the order.
     /// </summary>
-    public static void UpdateMaxRequestsInQueue(int currentCnt,ref int max)
+    public static void UpdateMax(int currentCnt,ref int max)
     {   
             int seenMax;
             do

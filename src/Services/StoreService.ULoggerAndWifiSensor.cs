@@ -182,22 +182,22 @@ public partial class StoreService
         result = SetBit(result, 10, GetULoggerAStateFlag(aState, (byte)uLoggerStates.NotCompDataLogReq));
         result = SetBit(result, 11, GetULoggerAStateFlag(aState, (byte)uLoggerStates.DID1));
 
-        var ret1 = (byte)result;
-        var ret2 = (byte)(result >> 8);
+        var low = (byte)result;
+        var high = (byte)(result >> 8);
 
         // The two bytes of result are swapped, so CDB bit 0 (IDI1) ends up in bit 8 and bit 8
         // (IDI8) in bit 0. GetULoggerWordBytes then writes the high byte first, so the stored
         // first byte holds CDB bits 0..7. Example: only IDI1 set gives result 0x0001, returned as
         // 0x0100, stored as [0x01, 0x00].
-        return (ushort)((ret1 << 8) + ret2);
+        return (ushort)((low << 8) + high);
     }
 
     private static byte[] GetULoggerWordBytes(ushort value)
     {
-        byte ret1 = (byte)(value >> 8);
-        byte ret2 = (byte)(value & 0xFF);
+        byte high = (byte)(value >> 8);
+        byte low = (byte)(value & 0xFF);
 
-        return [ret1, ret2];
+        return [high, low];
     }
 
     public async Task InsertWifiSensorSampleAsync(WifiSensorMessage message, DateTime arrivalUtcDt, string srcName, string lastSampleFromIp, CancellationToken cancellationToken)

@@ -171,15 +171,15 @@ namespace CdbIngestService.Workers
 							switch (jsonType)
 							{
 								case LikeWifiSensJsonDecoderHelper.DataWifi1_0ReceivedJsonType.WinExpress_Generic0x0150:
-									var msg2 = WifiSensorJsonDecoder.Parse(jObject);
+									var wifiSensorMessage = WifiSensorJsonDecoder.Parse(jObject);
 									succParsed = true;
-									await _storeService.InsertWifiSensorSampleAsync(msg2, item.ArrivalUtcDt, srcName,
+									await _storeService.InsertWifiSensorSampleAsync(wifiSensorMessage, item.ArrivalUtcDt, srcName,
 										item.RemoteIp, ct);
 									break;
 								case LikeWifiSensJsonDecoderHelper.DataWifi1_0ReceivedJsonType.WinExpress_Generic0x0151:
-									var fake = WebSensor2JsonDecoder.Parse(jObject);
+									var webSensor2Message = WebSensor2JsonDecoder.Parse(jObject);
 									succParsed = true;
-									await _storeService.InsertWebSensor2SampleAsync(fake, item.ArrivalUtcDt, srcName,
+									await _storeService.InsertWebSensor2SampleAsync(webSensor2Message, item.ArrivalUtcDt, srcName,
 										item.RemoteIp, ct);
 									break;
 								default:
